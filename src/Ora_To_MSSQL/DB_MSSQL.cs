@@ -33,7 +33,7 @@ namespace Ora_To_MSSQL
             // Host, user and password are char arrays from the binary settings file; new string
             // turns them into text, and trailing '\0' padding from the 255-char default arrays
             // would go into the string too.
-            _con.ConnectionString = $"Server={new string(dB_Connection_setting.HOST)},{dB_Connection_setting.PORT};Network Library=DBMSSOCN;Initial Catalog={ setting.GetStringValue("Database_MSSQL", "catalog") };User Id={new string(dB_Connection_setting.User)};Password={new string(dB_Connection_setting.Password)};";
+            _con.ConnectionString = $"Server=tcp:{new string(dB_Connection_setting.HOST)},{dB_Connection_setting.PORT};Initial Catalog={ setting.GetStringValue("Database_MSSQL", "catalog") };User Id={new string(dB_Connection_setting.User)};Password={new string(dB_Connection_setting.Password)};";
             FuelTankersData_sql = _setting.GetStringValue("Database_MSSQL", "fuelTankersData_sql");
             FuelTankers_last_DateTime_sql = setting.GetStringValue("Database_MSSQL", "fuelTankers_last_DateTime_sql");
             ShowError = Convert.ToBoolean(setting.GetValue("Database_MSSQL", "ShowError"));
@@ -201,11 +201,11 @@ namespace Ora_To_MSSQL
         {
             List<Tanker> listStack_Tankers = null;
             if (listVEH_ID == null)
-                throw new System.InvalidExpressionException("List VEH_ID is null");
+                throw new System.Data.InvalidExpressionException("List VEH_ID is null");
             // At most three vehicle ids are accepted; a fourth throws before the try and reaches
             // the caller.
             if (listVEH_ID.Count > 3)
-                throw new System.InvalidExpressionException("VERRY BIG List VEH_ID");
+                throw new System.Data.InvalidExpressionException("VERRY BIG List VEH_ID");
             listStack_Tankers = new List<Tanker>();
             try
             {

@@ -145,7 +145,7 @@ namespace Ora_To_MSSQL
             try
             {
                 if (_Status_Connect != ConnectionState.Open)
-                    throw new System.InvalidExpressionException("ConnectionState != Open");
+                    throw new System.Data.InvalidExpressionException("ConnectionState != Open");
                 _cmd.Parameters.Clear();
 
                 // OracleCommand binds by position by default, so these three Add calls must match

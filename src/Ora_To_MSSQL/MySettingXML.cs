@@ -42,7 +42,7 @@ namespace Ora_To_MSSQL
         /// Path relative to the working directory, so the service must be started from its own
         /// folder.
         /// </summary>
-        public string              _Config_file = @"Properties\Vehisle_Setting.dat";
+        public string              _Config_file = @"Properties/Vehisle_Setting.dat";
         public SettingBin_Serializ()
         {
             

@@ -16,7 +16,7 @@ namespace Ora_To_MSSQL
             var App_Run = true;
             try
             {
-                var Main_Setting = new SettingXML(@"Properties\Setting.xml");
+                var Main_Setting = new SettingXML(@"Properties/Setting.xml");
                 var secret_Setting = new SettingBin_Serializ();
 
                 // restart_time is a count of one-second waits in the finally block, not

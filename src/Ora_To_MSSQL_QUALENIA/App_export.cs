@@ -30,7 +30,7 @@ namespace Ora_To_MSSQL_QUALENIA
         private bool TEST_MODE = false;         //test mode for simulate new tanker
         private bool SHOW_SQL_ORA = false;      //test mode for show sql oracle
 
-        private const string PathToFile_Tankers = @"Properties\Tankers_last_date.xml";   //path to Tankers XML data file
+        private const string PathToFile_Tankers = @"Properties/Tankers_last_date.xml";   //path to Tankers XML data file
 
         private bool SHOW_TANKER_DATE_BEFORE_READ = true;       //mode show value to date before read data from Oracle 
 
@@ -45,7 +45,7 @@ namespace Ora_To_MSSQL_QUALENIA
         {
             //====================================
             //Init module Setting.xml
-            main_Setting = new SettingXML(@"Properties\Setting.xml");
+            main_Setting = new SettingXML(@"Properties/Setting.xml");
             //==
             admin_Setting = new SettingBin_Serializ();
             //======read value form Setting

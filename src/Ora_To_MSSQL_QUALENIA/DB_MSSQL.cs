@@ -38,7 +38,7 @@ namespace Ora_To_MSSQL_QUALENIA
             // become strings whole, so any unused trailing chars go into the string as well.
             this._con.ConnectionString =
                string.Format(
-                "Server={0},{1};Network Library=DBMSSOCN;Initial Catalog={4};User Id={2};Password={3};",
+                "Server=tcp:{0},{1};Initial Catalog={4};User Id={2};Password={3};",
                           new string(dB_Connection_setting.HOST),                  //Host
                           (dB_Connection_setting.PORT),                            //Port
                           new string(dB_Connection_setting.User),                  //User

@@ -27,7 +27,7 @@ namespace Ora_To_MSSQL_QUALENIA
         public DB_Setting MSSQL;
         public DB_Setting ORA;
 
-        public string _Config_file = @"Properties\Vehisle_Setting.dat";
+        public string _Config_file = @"Properties/Vehisle_Setting.dat";
 
         public List<Tanker_Setting> _tankers;
 
