@@ -5,8 +5,8 @@ using Ora_To_MSSQL;
 namespace Ora_To_MSSQL
 {
     /// <summary>
-    /// Runs once, starts the transfer thread, then always waits and calls Main again; each restart
-    /// adds a stack frame and a new thread.
+    /// Starts the transfer thread and waits for it; only a start that failed waits and calls Main
+    /// again, each restart adding a stack frame.
     /// </summary>
     class Program
     {
@@ -242,9 +242,7 @@ namespace Ora_To_MSSQL
                         AppThread = new System.Threading.Thread(() => {
                             var SHOW_SQL = Convert.ToBoolean(Main_Setting.GetValue("App_Setting", "SHOW_SQL_ORA"));
                             var DELAY = Main_Setting.GetIntValue( "App_Setting" , "DELAY_TIME_AFTER_INSERT");
-                            // App_Run is read without synchronization; the finally block sets it
-                            // false on the Main thread while the worker may still be inside an
-                            // iteration.
+                            // Main waits for this thread, so App_Run stays true while it polls.
                             while ( App_Run)
                             {
                                 try
@@ -320,6 +318,7 @@ namespace Ora_To_MSSQL
                             }
                         });
                         AppThread.Start();
+                        AppThread.Join();
                     }
                     catch (Exception ex)
                     {
@@ -345,8 +344,8 @@ namespace Ora_To_MSSQL
                     System.Threading.Thread.Sleep(1000);
                 }
                 Console.Write("\r\n");
-                // The previous worker thread is not stopped; after App_Run is set back to true by
-                // the new Main, old and new loops can both run.
+                // Reached only when no worker was started or it has ended, so no old loop runs
+                // beside the new one.
                 Main(null);
 
             }
