@@ -354,7 +354,7 @@ namespace Ora_To_MSSQL_QUALENIA
 
             StaticLogger.Log("Main process stoping...");
 
-            while (APP_STOP_Process)
+            while (!APP_STOP_Process)
             {
                 Thread.Sleep(1000);
             }
