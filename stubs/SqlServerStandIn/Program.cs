@@ -62,7 +62,7 @@ namespace SqlServerStandIn
                         else if (type == 0x10)
                             postgres = Login(request, reply);
                         else if (type == 0x01)
-                            Execute(postgres, Encoding.Unicode.GetString(request, AllHeadersEnd(request), request.Length - AllHeadersEnd(request)), new List<NpgsqlParameter>(), reply);
+                            Execute(postgres, Encoding.Unicode.GetString(request.AsSpan(AllHeadersEnd(request))), new List<NpgsqlParameter>(), reply);
                         else if (type == 0x03)
                             Rpc(postgres, request, reply);
                         else
@@ -94,10 +94,10 @@ namespace SqlServerStandIn
             data = null;
             while (true)
             {
-                if (!ReadExactly(stream, header))
+                if (stream.ReadAtLeast(header, header.Length, false) < header.Length)
                     return 0;
                 var body = new byte[(header[2] << 8 | header[3]) - 8];
-                if (!ReadExactly(stream, body))
+                if (stream.ReadAtLeast(body, body.Length, false) < body.Length)
                     return 0;
                 message.Write(body, 0, body.Length);
                 if ((header[1] & 0x01) != 0)
@@ -105,14 +105,6 @@ namespace SqlServerStandIn
             }
             data = message.ToArray();
             return header[0];
-        }
-
-        static bool ReadExactly(Stream stream, byte[] buffer)
-        {
-            for (int read = 0, n; read < buffer.Length; read += n)
-                if ((n = stream.Read(buffer, read, buffer.Length - read)) == 0)
-                    return false;
-            return true;
         }
 
         static void Send(Stream stream, byte[] reply)
