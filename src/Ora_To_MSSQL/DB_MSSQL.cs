@@ -39,10 +39,13 @@ namespace Ora_To_MSSQL
             ShowError = Convert.ToBoolean(setting.GetValue("Database_MSSQL", "ShowError"));
             Console.WriteLine("MSSQL_PARAM Load OK!");
             // The connection check runs only when the "checked" attribute is "true";
-            // Convert.ToBoolean of a missing attribute (null) gives false.
+            // Convert.ToBoolean of a missing attribute (null) gives false. A failed check fails
+            // the start, which then restarts.
             if (Convert.ToBoolean(_setting.GetValue("Database_MSSQL", "checked")))
                 if (check_connection())
                     Console.WriteLine("Connection to Database_Ora well done");
+                else
+                    throw new Exception("MSSQL Connection not successful");
                 
 
         }
@@ -96,9 +99,9 @@ namespace Ora_To_MSSQL
             }
             finally
             {
-                // If ExecuteReader failed, _reader is still null on first use and this Close
-                // throws out of the finally block.
-                _reader.Close();
+                // If ExecuteReader failed, _reader is still null on first use.
+                if (_reader != null)
+                    _reader.Close();
                 connect_Close();
             }
             return mess;
@@ -186,6 +189,8 @@ namespace Ora_To_MSSQL
             catch (Exception error)
             {
                 Console.WriteLine("___\r\n NOT INSERT With param" + Bug_descriptor + "\r\n");
+                // A row that is not inserted gives no time.
+                mess = null;
                 if(ShowError)
                     Console.WriteLine(error);
                 
@@ -240,6 +245,9 @@ namespace Ora_To_MSSQL
             catch (Exception error)
             {
                 Console.WriteLine(error);
+                // A row that failed leaves its reader open on the shared connection.
+                if (_reader != null)
+                    _reader.Close();
             }
 
             return listStack_Tankers;

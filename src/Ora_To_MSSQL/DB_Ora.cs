@@ -35,9 +35,12 @@ namespace Ora_To_MSSQL
             // :param_MaxMess_Read.
             MaxMess_Read = _setting.GetIntValue("Database_Ora", "db_message_max_read");
             Console.WriteLine("ORA_PARAM Load OK!");
+            // A failed check fails the start, which then restarts.
             if ( Convert.ToBoolean(_setting.GetValue("Database_Ora", "checked")))
                 if (check_connection())
                     Console.WriteLine("Connection to Database_Ora well done");
+                else
+                    throw new Exception("ORA Connection not successful");
 
 
 
@@ -86,9 +89,9 @@ namespace Ora_To_MSSQL
             }
             finally
             {
-                // When ExecuteReader threw, _reader is null here and Close raises a
-                // NullReferenceException from the finally block.
-                _reader.Close();
+                // When ExecuteReader threw, _reader is still null here.
+                if (_reader != null)
+                    _reader.Close();
                 connect_Close();
             }
             return mess;
@@ -180,10 +183,9 @@ namespace Ora_To_MSSQL
                         for (int i = 0; i < fuelTankersData_Count_Param; i++)
                         {
                             // The sixth column (index 5) is the fuel value scaled per vehicle,
-                            // e.g. 200 × coefficient 1.5 gives 300; DBNull there throws and ends
-                            // the read.
+                            // e.g. 200 × coefficient 1.5 gives 300; DBNull there stays DBNull.
                             if( i == 5)
-                                parametersSQL.Add("@v"+ ( i +1 ).ToString(), Convert.ToDouble(_reader.GetValue(i)) * Tanker.VEHICLE_coefficient);
+                                parametersSQL.Add("@v"+ ( i +1 ).ToString(), _reader.GetValue(i) is DBNull ? DBNull.Value : (object)(Convert.ToDouble(_reader.GetValue(i)) * Tanker.VEHICLE_coefficient));
                                 else
                                 parametersSQL.Add("@v" + (i + 1).ToString(), (_reader.GetValue(i)));
 
@@ -207,6 +209,9 @@ namespace Ora_To_MSSQL
             catch (Exception error)
             {
                 Console.WriteLine(error);
+                // A row that failed leaves its reader open on the shared connection.
+                if (_reader != null)
+                    _reader.Close();
             }
             return listParametersSQL;
         }

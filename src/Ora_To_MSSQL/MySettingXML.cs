@@ -149,7 +149,8 @@ namespace Ora_To_MSSQL
             catch (Exception error)
             {
                 Console.WriteLine( string.Format("ERROR LOAD SETTING FROM FILE {0}" ,  error.ToString()));
-                
+                // Without its settings the start fails and waits for the restart.
+                throw;
             }
         }
         /// <summary>

@@ -5,14 +5,17 @@ using Ora_To_MSSQL;
 namespace Ora_To_MSSQL
 {
     /// <summary>
-    /// Starts the transfer thread and waits for it; only a start that failed waits and calls Main
-    /// again, each restart adding a stack frame.
+    /// Starts the transfer thread and waits for it; only a start that failed waits and starts
+    /// again.
     /// </summary>
     class Program
     {
         static void Main( string[] args )
         {
-            var msec_for_restart_APP = 30000;
+          // Each failed start waits in the finally block and starts again in this loop.
+          while (true)
+          {
+            var msec_for_restart_APP = 30;
             var App_Run = true;
             try
             {
@@ -50,7 +53,7 @@ namespace Ora_To_MSSQL
                         pass += cc;
                     }
                     while (cc != '\r');
-                    if (escape != "admin" || pass != $"admin\r")
+                    if (escape != Main_Setting.GetStringValue("App_Setting", "edit_user") || pass != Main_Setting.GetStringValue("App_Setting", "edit_password") + "\r")
                     {
                         throw new Exception("User or Password not valid");
                     }
@@ -134,8 +137,7 @@ namespace Ora_To_MSSQL
                                         if (ssss == '0')
                                             break;
                                         // Only the digits 1–9 select a tanker; any other key
-                                        // throws, and the rethrow below ends edit mode through the
-                                        // outer catch, which triggers a restart.
+                                        // throws, and the catch below shows the menu again.
                                         var i2 = Convert.ToByte(new string(ssss, 1));
                                         i2--;
                                         Console.WriteLine($"Select tanker {secret_Setting._tankers[i2].VEHICLE_ID_ora}\t{secret_Setting._tankers[i2].VEHICLE_coefficient}\r\n");
@@ -179,15 +181,15 @@ namespace Ora_To_MSSQL
 
 
                         }
-                        catch (Exception)
+                        catch (Exception error)
                         {
-                            throw;
+                            // A wrong key or value changes nothing; the edits so far stay.
+                            Console.WriteLine(error.Message);
                         }
 
 
                     }
-                    // Saving happens only on leaving with '0'; an exception in the menu leaves the
-                    // file as it was.
+                    // Saving happens only on leaving with '0'.
                     secret_Setting.Save();
                     Console.Clear();
                 }
@@ -210,11 +212,11 @@ namespace Ora_To_MSSQL
                     {
                         Curent_Tanker_data = new Fuel_Tankers(PathToFile_Tankers);
                         Curent_Tanker_data._Tankers = database_mssql.Read_LastTankersDateTime(Curent_Tanker_data.GetListVEHID());
-                        Curent_Tanker_data.Save(PathToFile_Tankers);
                         // An empty result is turned into an exception so that no thread starts and
-                        // the catch reports the file.
+                        // the catch reports the file, which keeps its vehicle ids.
                         if (Curent_Tanker_data._Tankers.Count < 1)
                             throw new Exception();
+                        Curent_Tanker_data.Save(PathToFile_Tankers);
                     }
                     else
                     {
@@ -276,7 +278,12 @@ namespace Ora_To_MSSQL
                                                             try
                                                             {
                                                                 //Пробуем добавить данную запись в БД
-                                                                last_DateTime = database_mssql.Write_FuelTankersData(parameters);
+                                                                // The first row not inserted ends this vehicle's
+                                                                // pass, so it is read again on the next one.
+                                                                var insert_DateTime = database_mssql.Write_FuelTankersData(parameters);
+                                                                if (insert_DateTime == null)
+                                                                    break;
+                                                                last_DateTime = insert_DateTime;
                                                                 if( SHOW_SQL)
                                                                     Console.WriteLine($"\t" + Curent_Tanker_data._Tankers[i]._VEHID + "\t" + last_DateTime);
                                                             }
@@ -344,11 +351,11 @@ namespace Ora_To_MSSQL
                     System.Threading.Thread.Sleep(1000);
                 }
                 Console.Write("\r\n");
-                // Reached only when no worker was started or it has ended, so no old loop runs
-                // beside the new one.
-                Main(null);
+                // The loop starts again only when no worker was started or it has ended, so no old
+                // loop runs beside the new one.
 
             }
+          }
         }
 
     }

@@ -153,7 +153,7 @@ namespace Ora_To_MSSQL_QUALENIA
         }
         /// <summary>
         /// Runs only when "edit_mode" is true in Setting.xml. Settings are saved only when the menu
-        /// ends through '0'; an exception inside the menu leaves the file unchanged.
+        /// ends through '0'.
         /// </summary>
         void ADMIN_MENU()
         {
@@ -176,7 +176,7 @@ namespace Ora_To_MSSQL_QUALENIA
                         Password += oneChar.ToString();
                   }while(oneChar != '\r');
 
-                if (User != "admin" || Password != "admin\r")
+                if (User != main_Setting.GetStringValue("App_Setting", "edit_user") || Password != main_Setting.GetStringValue("App_Setting", "edit_password") + "\r")
                     throw new Exception("User or Password not valid");
 
                 System.Console.Write("Edit Mode is OPEN");
@@ -223,7 +223,7 @@ namespace Ora_To_MSSQL_QUALENIA
                             case '2':
                                 {
                                     // A non-numeric port makes Convert.ToInt32 throw. The catch
-                                    // below rethrows, which ends the menu and Init without saving.
+                                    // below logs it and shows the menu again.
                                     admin_Setting.ORA.PORT = Convert.ToInt32(var);
                                     break;
                                 }
@@ -278,8 +278,8 @@ namespace Ora_To_MSSQL_QUALENIA
                                         break;
 
                                     // Only a single key is read, so only tankers 1 to 9 can be
-                                    // picked. A non-digit throws, and a number above the count
-                                    // makes the index below go out of range.
+                                    // picked. A non-digit, or a number above the count, throws
+                                    // to the catch below, which keeps the edits made so far.
                                     selectTanker = Convert.ToByte(new String(selectVar, 1));
                                     selectTanker--;
 
@@ -333,7 +333,7 @@ namespace Ora_To_MSSQL_QUALENIA
 
                     catch (Exception err)
                     {
-                        throw;
+                        StaticLogger.Log(err.Message);
                     }
 
 
@@ -412,9 +412,12 @@ namespace Ora_To_MSSQL_QUALENIA
                                                         try
                                                         {
                                                             // Keeps the value returned for the last row that was
-                                                            // written; a row that fails is skipped and does not
-                                                            // update bufDate.
-                                                            bufDate = database_mssql.Write_FuelTankersData(oneTanker);      //try send tankers data to MSSQLDB
+                                                            // written; the first row that fails ends this vehicle's
+                                                            // pass and does not update bufDate.
+                                                            String rowDate = database_mssql.Write_FuelTankersData(oneTanker);      //try send tankers data to MSSQLDB
+                                                            if (rowDate == null)
+                                                                break;
+                                                            bufDate = rowDate;
                                                             if (SHOW_SQL_ORA)
                                                                 Console.WriteLine("\t" + Curent_Tanker_data._Tankers[i]._VEHID + "\t" + bufDate);  //test show mode
                                                         }
@@ -425,9 +428,9 @@ namespace Ora_To_MSSQL_QUALENIA
                                                     }
 
                                                     // The stored start time is changed only in memory.
-                                                    // For example, with three rows where the third
-                                                    // fails, the time comes from the second row, so the
-                                                    // third is read again on the next pass.
+                                                    // For example, with three rows where the second
+                                                    // fails, the time comes from the first row, so the
+                                                    // second and third are read again on the next pass.
                                                     if (bufDate != null)
                                                     {
                                                         Console.Write("Bufer");
@@ -449,9 +452,8 @@ namespace Ora_To_MSSQL_QUALENIA
                             }
                             catch (Exception err)
                             {
-                                // Any error outside the per-row catch stops the polling loop for
-                                // good, and a later Stop returns once the thread has ended.
-                                APP_RUN_Process = false;
+                                // An error outside the per-row catch ends only this pass; the
+                                // next one starts after the delay.
                                 StaticLogger.Log(err.Message);
                             }
                             

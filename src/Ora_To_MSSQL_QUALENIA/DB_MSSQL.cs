@@ -199,6 +199,8 @@ namespace Ora_To_MSSQL_QUALENIA
             catch (Exception e)
             {
                 StaticLogger.Log("___\r\n NOT INSERT With param" + PARAMS + "\r\n");
+                // A row that is not inserted gives no time.
+                result = null;
                 // The failure is always logged with its parameters. The exception details are
                 // logged only when ShowError is true.
                 if (ShowError) StaticLogger.LogError(e);
@@ -250,7 +252,12 @@ namespace Ora_To_MSSQL_QUALENIA
                 }
                
             }
-            catch(Exception ex){ StaticLogger.LogError(ex); }
+            catch(Exception ex)
+            {
+                StaticLogger.LogError(ex);
+                // A row that failed leaves its reader open on the shared connection.
+                if (_reader != null) _reader.Close();
+            }
 
             return result;
         }

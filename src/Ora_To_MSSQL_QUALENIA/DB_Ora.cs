@@ -189,7 +189,7 @@ namespace Ora_To_MSSQL_QUALENIA
                         {
                             //Если это параметр Volemer, то перемножаем из FuelFill на коэффициент, и записываем в словарь
                             if (i == 5)
-                                sql_params.Add("@v" + (i + 1).ToString(), Convert.ToDouble(_reader.GetValue(i)) * Tanker.VEHICLE_coefficient);
+                                sql_params.Add("@v" + (i + 1).ToString(), _reader.GetValue(i) is DBNull ? DBNull.Value : (object)(Convert.ToDouble(_reader.GetValue(i)) * Tanker.VEHICLE_coefficient));
                             else
                                 sql_params.Add("@v" + (i + 1).ToString(), _reader.GetValue(i));
 
@@ -200,12 +200,15 @@ namespace Ora_To_MSSQL_QUALENIA
                         result.Add(sql_params);
                     }
                 }
-                // Not reached when an exception occurs, so the reader then stays open until the
-                // next ExecuteReader replaces it.
+                // Not reached when an exception occurs; the catch closes the reader then.
                 _reader.Close();
                      
             }
-            catch(Exception ex){StaticLogger.LogError(  ex);}
+            catch(Exception ex)
+            {
+                StaticLogger.LogError(  ex);
+                if (_reader != null) _reader.Close();
+            }
             
             return result;
         }

@@ -67,8 +67,8 @@ namespace Ora_To_MSSQL_QUALENIA
         public void Create_default()
         {
             // The format "dd/MM/yyyy HH:mm:ss" must match what the Oracle query expects for
-            // ":param_DATE". Also, "/" uses the current culture's date separator.
-            string datetimeNow = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
+            // ":param_DATE", whatever the current culture's date separator.
+            string datetimeNow = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
             this._Tankers.Add(new Tanker("102",datetimeNow));
             this._Tankers.Add(new Tanker("132", datetimeNow));
             this._Tankers.Add(new Tanker("142", datetimeNow));

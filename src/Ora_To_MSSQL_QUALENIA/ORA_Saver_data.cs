@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using System.IO;
+using System.Runtime.Serialization;
 
 namespace Ora_To_MSSQL_QUALENIA
 {
@@ -55,6 +56,8 @@ namespace Ora_To_MSSQL_QUALENIA
             try
             {
                 System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                // Only the types of this file are read; any other type throws.
+                formatter.Binder = new SettingBin_Binder();
                 using (FileStream fs = new FileStream(this._Config_file, FileMode.Open))
                 {
                     SettingBin_Serializ db_message = new SettingBin_Serializ();
@@ -89,6 +92,31 @@ namespace Ora_To_MSSQL_QUALENIA
                 throw  new  Exception(e.Message);
             }
            
+        }
+    }
+
+    /// <summary>
+    /// Allows only the types of the settings file when it is read.
+    /// </summary>
+    sealed class SettingBin_Binder : SerializationBinder
+    {
+        private static readonly Type[] allowedTypes =
+        {
+            typeof(SettingBin_Serializ),
+            typeof(DB_Setting),
+            typeof(Tanker_Setting),
+            typeof(List<Tanker_Setting>),
+            typeof(Tanker_Setting[]),
+            typeof(char[]),
+            typeof(string)
+        };
+
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            Type type = Type.GetType(typeName + ", " + assemblyName, false);
+            if (type == null || Array.IndexOf(allowedTypes, type) < 0)
+                throw new SerializationException("Type not allowed: " + typeName);
+            return type;
         }
     }
 }

@@ -30,11 +30,13 @@ namespace Ora_To_MSSQL_QUALENIA
             catch (Exception e)
             {
                 StaticLogger.Log("App catch:{0}\r\n", e.Message + "\r\n" + e.StackTrace);
+                // A failed Init or Start ends the process, so it can be started again.
+                Environment.Exit(1);
             }
             finally 
             {
-                // Keeps the process alive forever after Start returns or throws. Because of this,
-                // the lines after the finally are never reached.
+                // Keeps the process alive forever after Start returns. Because of this, the lines
+                // after the finally are never reached.
                 bool StopApp = true;
                 while (StopApp)
                 {

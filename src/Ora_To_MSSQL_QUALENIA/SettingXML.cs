@@ -9,8 +9,7 @@ namespace Ora_To_MSSQL_QUALENIA
 
         String _file_Name = @"Setting.xml";
         /// <summary>
-        /// If loading fails the error is only logged and doc may stay empty. Every Get* call then
-        /// fails and returns its default.
+        /// If loading fails the error is logged and thrown, so Init stops.
         /// </summary>
         public SettingXML(String FilePath)
         {
@@ -25,6 +24,7 @@ namespace Ora_To_MSSQL_QUALENIA
             catch (Exception re)
             {
                 StaticLogger.Log(string.Format("ERROR LOAD SETTING FROM FILE {0}", re.ToString()));
+                throw;
             }
         }
 

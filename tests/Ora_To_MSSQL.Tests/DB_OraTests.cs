@@ -29,8 +29,11 @@ public class DB_OraTests
     }
 
     [Fact]
-    public void QUALENIA_with_a_wrong_password_logs_the_failed_check_and_reads_nothing()
+    public void A_wrong_password_fails_the_check_cleanly_and_QUALENIA_reads_nothing()
     {
+        var refused = Assert.Throws<Exception>(() => new DB_Ora(new SettingXML(Env.Setting("Ora_To_MSSQL", Env.Folder())), Env.OraSetting("wrong")));
+        Assert.Equal("ORA Connection not successful", refused.Message);
+
         var lines = Env.Log(out var stop);
         using (stop)
         {

@@ -32,6 +32,7 @@ public class SettingsTests
             new BinaryFormatter().Serialize(file, new Version(1, 2));
         var refused = Assert.Throws<Exception>(() => new SettingBin_Serializ { _Config_file = foreign }.Load());
         Assert.Contains("not allowed", refused.Message);
+        Assert.Contains("not allowed", Assert.Throws<Exception>(() => new Q.SettingBin_Serializ { _Config_file = foreign }.Load()).Message);
         Assert.Throws<Exception>(() => new Q.SettingBin_Serializ { _Config_file = Path.Combine(folder, "missing.dat") }.Load());
     }
 }
