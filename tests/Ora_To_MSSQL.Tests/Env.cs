@@ -99,6 +99,15 @@ static class Env
 
     public static string Folder() => Directory.CreateTempSubdirectory("ora_to_mssql").FullName;
 
+    /// <summary>Whether done comes true within the seconds given, asked every 200 ms.</summary>
+    public static bool Soon(Func<bool> done, int seconds = 60)
+    {
+        for (var end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(200))
+            if (done())
+                return true;
+        return false;
+    }
+
     public static DB_Setting OraSetting(string password = "ora") => new DB_Setting
     { HOST = "127.0.0.1".ToCharArray(), PORT = 5432, User = "ora".ToCharArray(), Password = password.ToCharArray() };
 
@@ -164,13 +173,7 @@ sealed class Started : IDisposable
 
     public string Output { get { lock (_output) return _output.ToString(); } }
 
-    public bool WaitFor(Func<string, bool> done, int seconds = 60)
-    {
-        for (var end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(200))
-            if (done(Output))
-                return true;
-        return false;
-    }
+    public bool WaitFor(Func<string, bool> done, int seconds = 60) => Env.Soon(() => done(Output), seconds);
 
     /// <summary>Waits for the prompt after the one answered last, then types the keys.</summary>
     public void Type(string prompt, string keys)

@@ -10,15 +10,7 @@ public class ProgramTests
     static object? Fuel(int vehicle, DateTime time) =>
         Env.MssqlQuery("SELECT FUEL FROM FuelTankersData WHERE VEHID = $1 AND MESSAGE_TIME = $2", vehicle, time);
 
-    static bool Soon(Func<bool> done)
-    {
-        for (var end = DateTime.Now.AddSeconds(60); DateTime.Now < end; Thread.Sleep(200))
-            if (done())
-                return true;
-        return false;
-    }
-
-    static bool Copied(int vehicle, DateTime time) => Soon(() => Fuel(vehicle, time) != null);
+    static bool Copied(int vehicle, DateTime time) => Env.Soon(() => Fuel(vehicle, time) != null);
 
     [Fact]
     public void Normal_mode_start_times_of_the_default_vehicles_come_from_SQL_Server()
@@ -152,7 +144,7 @@ public class ProgramTests
             app.Init();
             app.Start();
             var copied = Copied(102, time);
-            var readAgain = Soon(() => { lock (lines) return lines.Count(line => line.Contains("NOT INSERT")) >= 2; });
+            var readAgain = Env.Soon(() => { lock (lines) return lines.Count(line => line.Contains("NOT INSERT")) >= 2; });
             app.Stop();
 
             Assert.True(copied);
