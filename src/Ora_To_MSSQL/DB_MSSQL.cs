@@ -152,7 +152,7 @@ namespace Ora_To_MSSQL
         /// <returns>DATATIME</returns>
         public string Write_FuelTankersData(Dictionary<string, object> sql_parameters)
         {
-            var mess = (String)null;
+            string mess = null;
             string Bug_descriptor = null ;
             try
             {

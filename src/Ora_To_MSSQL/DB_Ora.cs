@@ -153,7 +153,7 @@ namespace Ora_To_MSSQL
 
                 // OracleCommand binds by position by default, so these three Add calls must match
                 // the order of the placeholders in the SQL text.
-                _cmd.Parameters.Add(":param_VEHID", Convert.ToInt32( Tanker.VEHICLE_ID_ora.ToString()));
+                _cmd.Parameters.Add(":param_VEHID", Tanker.VEHICLE_ID_ora);
                 // The date is bound as a string, so the SQL must convert it with a format matching
                 // Tanker._DATETIME.
                 _cmd.Parameters.Add(":param_DATE", LastData_Read);

@@ -128,13 +128,13 @@ namespace Ora_To_MSSQL
         /// <returns> List<string> </returns>
         public List<string> GetListVEHID()
         {
-            var listVEH_ID = (List<string>)null;
+            List<string> listVEH_ID = null;
             if (_Tankers == null)
                 throw new InvalidExpressionException("ListVEHID is null");
             listVEH_ID = new List<string>();
             foreach (var VEH in _Tankers)
             {
-                listVEH_ID.Add(VEH._VEHID.ToString());
+                listVEH_ID.Add(VEH._VEHID);
             }
             return listVEH_ID;
         }

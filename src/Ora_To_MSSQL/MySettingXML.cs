@@ -68,8 +68,7 @@ namespace Ora_To_MSSQL
 
                 using (var fstream = new FileStream(_Config_file, FileMode.Open))
                 {
-                    SettingBin_Serializ Setting = new SettingBin_Serializ();
-                    Setting = (SettingBin_Serializ)serializer.Deserialize(fstream);
+                    SettingBin_Serializ Setting = (SettingBin_Serializ)serializer.Deserialize(fstream);
                     fstream.Close();
                     return Setting ;
                 }

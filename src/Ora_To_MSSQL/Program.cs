@@ -265,7 +265,7 @@ namespace Ora_To_MSSQL
                                             if (Convert.ToInt32( Curent_Tanker_data._Tankers[i]._VEHID) == Tanker.VEHICLE_ID_ora)
                                             {
                                                 var listQueryData = database_ora.Read_FuelTankersData( Curent_Tanker_data._Tankers[i]._DATETIME , Tanker );
-                                                var last_DateTime = ( string ) null;
+                                                string last_DateTime = null;
 
                                                 if (listQueryData != null)
                                                 {

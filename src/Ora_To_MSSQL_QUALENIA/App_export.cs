@@ -474,9 +474,6 @@ namespace Ora_To_MSSQL_QUALENIA
             {
                 StaticLogger.LogError(this.GetType(), err.Message);
             }
-            finally
-            {
-            }
         }   //Start
     }
 }

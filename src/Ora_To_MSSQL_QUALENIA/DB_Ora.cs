@@ -158,9 +158,7 @@ namespace Ora_To_MSSQL_QUALENIA
             {
                 if (this._Status_Connect != ConnectionState.Open) throw new InvalidExpressionException("ConnectionState != Open");
                 _cmd.Parameters.Clear();
-                // The int goes through ToString and back to Int32, which leaves the value the
-                // same.
-                _cmd.Parameters.Add(":param_VEHID", Convert.ToInt32(Tanker.VEHICLE_ID_ora.ToString()));
+                _cmd.Parameters.Add(":param_VEHID", Tanker.VEHICLE_ID_ora);
                 // The last time is bound as a string, so the SQL has to convert it using the same
                 // format it was stored in.
                 _cmd.Parameters.Add(":param_DATE", LastData_Read);

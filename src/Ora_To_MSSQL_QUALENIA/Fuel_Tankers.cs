@@ -153,7 +153,7 @@ namespace Ora_To_MSSQL_QUALENIA
             result = new List<string>();
             foreach (Tanker item in this._Tankers)
             {
-                result.Add(item._VEHID.ToString());
+                result.Add(item._VEHID);
             }
             
             return result;

@@ -60,8 +60,7 @@ namespace Ora_To_MSSQL_QUALENIA
                 formatter.Binder = new SettingBin_Binder();
                 using (FileStream fs = new FileStream(this._Config_file, FileMode.Open))
                 {
-                    SettingBin_Serializ db_message = new SettingBin_Serializ();
-                    db_message =  (SettingBin_Serializ)formatter.Deserialize(fs);
+                    SettingBin_Serializ db_message = (SettingBin_Serializ)formatter.Deserialize(fs);
 
                     fs.Close();
                     return db_message;
