@@ -56,7 +56,7 @@ namespace Ora_To_MSSQL
         /// </summary>
         private bool check_connection()
         {
-            var mess = false;
+            var result = false;
             try
             {
                 connect_Open();
@@ -64,10 +64,10 @@ namespace Ora_To_MSSQL
                 _cmd.CommandText = _setting.GetStringValue("Database_MSSQL", "check_sql") ;
                 
                 _cmd.CommandType = CommandType.Text;                
-                // mess becomes true only after the query ran; a failure here leaves it false and
+                // result becomes true only after the query ran; a failure here leaves it false and
                 // is just printed.
                 _reader = _cmd.ExecuteReader();
-                mess = true;
+                result = true;
 
                 var check_result_show = Convert.ToBoolean(_setting.GetValue("Database_MSSQL", "check_result_show"));
                 if (check_result_show)
@@ -104,7 +104,7 @@ namespace Ora_To_MSSQL
                     _reader.Close();
                 connect_Close();
             }
-            return mess;
+            return result;
 
         }
         private bool connect_Open()
@@ -152,7 +152,7 @@ namespace Ora_To_MSSQL
         /// <returns>DATATIME</returns>
         public string Write_FuelTankersData(Dictionary<string, object> sql_parameters)
         {
-            string mess = null;
+            string result = null;
             string Bug_descriptor = null ;
             try
             {
@@ -169,7 +169,7 @@ namespace Ora_To_MSSQL
                     // "@v1" carries the first column read from Oracle, so the first reader column
                     // must be the message time.
                     if (parameter.Key == "@v1")
-                        mess = parameter.Value.ToString();
+                        result = parameter.Value.ToString();
                     Bug_descriptor += "\t" + parameter.Key + "\t" + parameter.Value;
                     // AddWithValue infers the SQL type from the .NET value, so the Oracle column
                     // types decide the types sent to FuelTankersData_sql.
@@ -190,13 +190,13 @@ namespace Ora_To_MSSQL
             {
                 Console.WriteLine("___\r\n NOT INSERT With param" + Bug_descriptor + "\r\n");
                 // A row that is not inserted gives no time.
-                mess = null;
+                result = null;
                 if(ShowError)
                     Console.WriteLine(error);
                 
             }
 
-            return mess;
+            return result;
         }
         /// <summary>
         /// Returns one Tanker per row for each vehicle; a vehicle with no row is missing from the

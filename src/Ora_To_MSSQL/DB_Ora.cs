@@ -48,7 +48,7 @@ namespace Ora_To_MSSQL
 
         private bool check_connection()
         {
-            var mess = false;
+            var result = false;
             try
             {
                 
@@ -58,7 +58,7 @@ namespace Ora_To_MSSQL
                 _cmd.CommandType = CommandType.Text;
                 _reader = _cmd.ExecuteReader();
 
-                mess = true;
+                result = true;
 
                 var check_result_show = Convert.ToBoolean( _setting.GetValue("Database_Ora", "check_result_show"));
 
@@ -94,7 +94,7 @@ namespace Ora_To_MSSQL
                     _reader.Close();
                 connect_Close();
             }
-            return mess;
+            return result;
 
         }
         private bool connect_Open()

@@ -59,10 +59,10 @@ namespace Ora_To_MSSQL
         public void Create_default()
         {
             // The format must match what the Oracle query expects for :param_DATE.
-            var NOTW = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
-            _Tankers.Add(new Tanker("102", NOTW));
-            _Tankers.Add(new Tanker("132", NOTW));
-            _Tankers.Add(new Tanker("142", NOTW));
+            var datetimeNow = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+            _Tankers.Add(new Tanker("102", datetimeNow));
+            _Tankers.Add(new Tanker("132", datetimeNow));
+            _Tankers.Add(new Tanker("142", datetimeNow));
         }
 
         public void Create_With_List(List<Tanker> tankers)

@@ -15,7 +15,7 @@ namespace Ora_To_MSSQL
           // Each failed start waits in the finally block and starts again in this loop.
           while (true)
           {
-            var msec_for_restart_APP = 30;
+            var sec_for_restart_APP = 30;
             var App_Run = true;
             try
             {
@@ -24,7 +24,7 @@ namespace Ora_To_MSSQL
 
                 // restart_time is a count of one-second waits in the finally block, not
                 // milliseconds; a missing value gives -1 and no wait at all.
-                msec_for_restart_APP = Main_Setting.GetIntValue("App_Setting", "restart_time");
+                sec_for_restart_APP = Main_Setting.GetIntValue("App_Setting", "restart_time");
                 try
                 {
                     // If the settings file is missing or rejected, the empty defaults stay, with
@@ -39,21 +39,21 @@ namespace Ora_To_MSSQL
                 if (Convert.ToBoolean(Main_Setting.GetValue("App_Setting", "edit_mode")))
                 {
                     //Псевдо авторизация для входа в настройки 
-                    string escape = "";
+                    string user = "";
                     string pass = "";
                     Console.Write("User:");
-                    escape = Console.ReadLine();
+                    user = Console.ReadLine();
                     Console.Write("(Введи 2 раза Enter) Password:");
                     // Keys are read without echo and Enter is kept as the final '\r', so the
                     // compare below includes it.
-                    char cc = ' ';
+                    char oneChar = ' ';
                     do
                     {
-                        cc = Console.ReadKey(true).KeyChar;
-                        pass += cc;
+                        oneChar = Console.ReadKey(true).KeyChar;
+                        pass += oneChar;
                     }
-                    while (cc != '\r');
-                    if (escape != Main_Setting.GetStringValue("App_Setting", "edit_user") || pass != Main_Setting.GetStringValue("App_Setting", "edit_password") + "\r")
+                    while (oneChar != '\r');
+                    if (user != Main_Setting.GetStringValue("App_Setting", "edit_user") || pass != Main_Setting.GetStringValue("App_Setting", "edit_password") + "\r")
                     {
                         throw new Exception("User or Password not valid");
                     }
@@ -82,20 +82,20 @@ namespace Ora_To_MSSQL
                             );
                         try
                         {
-                            char ssss = Console.ReadKey(true).KeyChar;
+                            char selectKey = Console.ReadKey(true).KeyChar;
                             var input_value = "";
 
-                            if (ssss == '0')
+                            if (selectKey == '0')
                             {
                                 break;
                             }
                             // Option 9 opens its own submenu, so no value line is read for it.
-                            if (ssss != '9')
+                            if (selectKey != '9')
                             {
-                                Console.WriteLine("Select " + ssss + "\r\n Enter value");
+                                Console.WriteLine("Select " + selectKey + "\r\n Enter value");
                                 input_value = Console.ReadLine();
                             }
-                            switch (ssss)
+                            switch (selectKey)
                             {
                                 case '0':
                                     break;
@@ -133,20 +133,20 @@ namespace Ora_To_MSSQL
                                             Console.WriteLine($"{i + 1}\t{secret_Setting._tankers[i].VEHICLE_ID_ora}\t{secret_Setting._tankers[i].VEHICLE_coefficient}");
 
                                         Console.WriteLine("- - - -\r\n Select N# Tanker or Exit");
-                                        ssss = Console.ReadKey(true).KeyChar;
-                                        if (ssss == '0')
+                                        selectKey = Console.ReadKey(true).KeyChar;
+                                        if (selectKey == '0')
                                             break;
                                         // Only the digits 1–9 select a tanker; any other key
                                         // throws, and the catch below shows the menu again.
-                                        var i2 = Convert.ToByte(new string(ssss, 1));
-                                        i2--;
-                                        Console.WriteLine($"Select tanker {secret_Setting._tankers[i2].VEHICLE_ID_ora}\t{secret_Setting._tankers[i2].VEHICLE_coefficient}\r\n");
+                                        var selectTanker = Convert.ToByte(new string(selectKey, 1));
+                                        selectTanker--;
+                                        Console.WriteLine($"Select tanker {secret_Setting._tankers[selectTanker].VEHICLE_ID_ora}\t{secret_Setting._tankers[selectTanker].VEHICLE_coefficient}\r\n");
                                         Console.WriteLine("Select value\r\n 1. VEHICLE_ID_ORA\r\n" +
                                             " 2.FUEL_COFFICIENT\r\n" +
                                             "");
-                                        ssss = Console.ReadKey(true).KeyChar;
-                                        var _selected = secret_Setting._tankers[i2];
-                                        switch (ssss)
+                                        selectKey = Console.ReadKey(true).KeyChar;
+                                        var _selected = secret_Setting._tankers[selectTanker];
+                                        switch (selectKey)
                                         {
                                             case '0':
                                                 break;
@@ -164,9 +164,9 @@ namespace Ora_To_MSSQL
                                         // The edited struct is a copy, so it is written back by
                                         // removing the old item and appending it, which moves that
                                         // tanker to the end of the list.
-                                        secret_Setting._tankers.RemoveAt(i2);
+                                        secret_Setting._tankers.RemoveAt(selectTanker);
                                         secret_Setting._tankers.Add(_selected);
-                                        if (ssss == '0')
+                                        if (selectKey == '0')
                                             break;
 
 
@@ -342,10 +342,10 @@ namespace Ora_To_MSSQL
             }
             finally
             {
-                Console.WriteLine("Что - то не получилось, происходит перезапуск " + msec_for_restart_APP + "сек.");
+                Console.WriteLine("Что - то не получилось, происходит перезапуск " + sec_for_restart_APP + "сек.");
                 App_Run = false;
                 
-                for ( int i =0 ; i< msec_for_restart_APP; i++)
+                for ( int i =0 ; i< sec_for_restart_APP; i++)
                 {
                     Console.Write(".");
                     System.Threading.Thread.Sleep(1000);
