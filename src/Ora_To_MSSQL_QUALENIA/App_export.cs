@@ -201,7 +201,7 @@ namespace Ora_To_MSSQL_QUALENIA
                         Char selectEditVar = System.Console.ReadKey(true).KeyChar;
 
                         
-                        String var="";
+                        String input_value="";
                         if (selectEditVar == '0')   //exit
                             break;
                         // Option 9 opens its own submenu, so no value line is read for it.
@@ -209,7 +209,7 @@ namespace Ora_To_MSSQL_QUALENIA
                         {
                         System.Console.WriteLine("Select " + selectEditVar.ToString() + @"
  Enter value");
-                         var = System.Console.ReadLine();
+                         input_value = System.Console.ReadLine();
                         }
                         
 
@@ -217,44 +217,44 @@ namespace Ora_To_MSSQL_QUALENIA
                         {
                             case '1':
                                 {
-                                    admin_Setting.ORA.HOST = var.ToCharArray();
+                                    admin_Setting.ORA.HOST = input_value.ToCharArray();
                                     break;
                                 }
                             case '2':
                                 {
                                     // A non-numeric port makes Convert.ToInt32 throw. The catch
                                     // below logs it and shows the menu again.
-                                    admin_Setting.ORA.PORT = Convert.ToInt32(var);
+                                    admin_Setting.ORA.PORT = Convert.ToInt32(input_value);
                                     break;
                                 }
                             case '3':
                                 {
-                                    admin_Setting.ORA.User = var.ToCharArray();
+                                    admin_Setting.ORA.User = input_value.ToCharArray();
                                     break;
                                 }
                             case '4':
                                 {
-                                    admin_Setting.ORA.Password = var.ToCharArray();
+                                    admin_Setting.ORA.Password = input_value.ToCharArray();
                                     break;
                                 }
                             case '5':
                                 {
-                                    admin_Setting.MSSQL.HOST = var.ToCharArray();
+                                    admin_Setting.MSSQL.HOST = input_value.ToCharArray();
                                     break;
                                 }
                             case '6':
                                 {
-                                    admin_Setting.MSSQL.PORT = Convert.ToInt32(var);
+                                    admin_Setting.MSSQL.PORT = Convert.ToInt32(input_value);
                                     break;
                                 }
                             case '7':
                                 {
-                                    admin_Setting.MSSQL.User = var.ToCharArray();
+                                    admin_Setting.MSSQL.User = input_value.ToCharArray();
                                     break;
                                 }
                             case '8':
                                 {
-                                    admin_Setting.MSSQL.Password = var.ToCharArray();
+                                    admin_Setting.MSSQL.Password = input_value.ToCharArray();
                                     break;
                                 }
                             case '9':
@@ -305,16 +305,16 @@ namespace Ora_To_MSSQL_QUALENIA
                                             {
                                                 System.Console.WriteLine(@"Selected VEHICLE_ID_ORA 
  Enter value");
-                                                var = System.Console.ReadLine();
-                                                selectTankerBefore.VEHICLE_ID_ora = Convert.ToInt32(var);
+                                                input_value = System.Console.ReadLine();
+                                                selectTankerBefore.VEHICLE_ID_ora = Convert.ToInt32(input_value);
                                                 break;
                                             }
                                         case '2':
                                             {
                                                 System.Console.WriteLine(@"Selected FUEL_COFFICIENT 
  Enter value");
-                                                var = System.Console.ReadLine();
-                                                selectTankerBefore.VEHICLE_coefficient = Convert.ToDouble(var);
+                                                input_value = System.Console.ReadLine();
+                                                selectTankerBefore.VEHICLE_coefficient = Convert.ToDouble(input_value);
                                                 break;
                                                 }
                                     }

@@ -91,12 +91,12 @@ namespace Ora_To_MSSQL_QUALENIA
             // десериализация
             using (FileStream fs = new FileStream(fileSerialize, FileMode.Open))
             {
-                Fuel_Tankers newpeople = (Fuel_Tankers)formatter.Deserialize(fs);
+                Fuel_Tankers newFuel_Tankers = (Fuel_Tankers)formatter.Deserialize(fs);
                 StaticLogger.Log("Объект десериализован");
                 fs.Close();
 
                  // Replaces the list reference with the one that was deserialized.
-                 this._Tankers = newpeople._Tankers;
+                 this._Tankers = newFuel_Tankers._Tankers;
             }
 
             Thread.Sleep(1000);

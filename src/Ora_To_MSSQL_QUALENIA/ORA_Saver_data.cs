@@ -60,10 +60,10 @@ namespace Ora_To_MSSQL_QUALENIA
                 formatter.Binder = new SettingBin_Binder();
                 using (FileStream fs = new FileStream(this._Config_file, FileMode.Open))
                 {
-                    SettingBin_Serializ db_message = (SettingBin_Serializ)formatter.Deserialize(fs);
+                    SettingBin_Serializ Setting = (SettingBin_Serializ)formatter.Deserialize(fs);
 
                     fs.Close();
-                    return db_message;
+                    return Setting;
                 }
             }
             catch (Exception e)
